@@ -151,3 +151,13 @@ internal sealed class SetupForm : Form
         }
     }
 }
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.Run(new SetupForm());
+    }
+}
